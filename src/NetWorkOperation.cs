@@ -138,12 +138,12 @@ namespace Service.NetWork
         {
             try
             {
-                // isConnected is not reset here, so it can stay true after the link is closed.
                 if (MyClient != null)
                 {
                     networkStream.Close();
                     MyClient.Close();
                     MyClient = null;
+                    isConnected = false;
                 }
             }
             catch (Exception)

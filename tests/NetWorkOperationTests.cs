@@ -57,6 +57,7 @@ namespace Service.NetWork.Tests
                 client.CloseClient();
                 Assert.Equal(0, peer.GetStream().Read(new byte[1]));
                 Assert.Null(client.MyClient);
+                Assert.False(client.isConnected);
             }
         }
 
