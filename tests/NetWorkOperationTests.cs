@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Service.NetWork;
 using Xunit;
 
 namespace Service.NetWork.Tests
