@@ -20,8 +20,8 @@ namespace Service.NetWork.Example
             byte[] cmd = Encoding.UTF8.GetBytes(args[2]);
             byte[] reply = new byte[cmd.Length];
             device.SendCmdToServer(cmd, cmd.Length);
-            device.ReadCmdFromServer(ref reply, reply.Length);
-            Console.WriteLine(Encoding.UTF8.GetString(reply));
+            int read = device.ReadCmdFromServer(ref reply, reply.Length);
+            Console.WriteLine(Encoding.UTF8.GetString(reply, 0, read));
             device.CloseClient();
             return 0;
         }

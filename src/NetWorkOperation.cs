@@ -103,13 +103,14 @@ namespace Service.NetWork
         /// </summary>
         /// <param name="buffer">接收数据缓冲区</param>
         /// <param name="size">有效长度</param>
-        public void ReadCmdFromServer(ref byte[] buffer, int size)
+        /// <returns>已接收的字节数</returns>
+        public int ReadCmdFromServer(ref byte[] buffer, int size)
         {
-            // The caller cannot tell a short or failed read, because the position is never
-            // returned and exceptions are swallowed. The buffer must hold at least size bytes.
+            // The count read is returned: fewer than size when the device closed the link, 0 with
+            // no link. Read errors are thrown. The buffer must hold at least size bytes.
+            int position = 0;
             if (MyClient != null && s.Poll(-1, SelectMode.SelectRead))
             {
-                int position = 0;
                 try
                 {
                     while (position < size)
@@ -126,8 +127,10 @@ namespace Service.NetWork
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
+            return position;
         }       
 
 

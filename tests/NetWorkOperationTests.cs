@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -42,7 +43,7 @@ namespace Service.NetWork.Tests
                 stream.Write(new byte[] { 5, 6 });
                 Task.Run(() => { Thread.Sleep(200); stream.Write(new byte[] { 7 }); });
                 byte[] reply = new byte[4];
-                client.ReadCmdFromServer(ref reply, 3);
+                Assert.Equal(3, client.ReadCmdFromServer(ref reply, 3));
                 Assert.Equal(new byte[] { 5, 6, 7, 0 }, reply);
             }
         }
@@ -101,7 +102,7 @@ namespace Service.NetWork.Tests
         }
 
         [Fact]
-        public void ReadStopsWhenDeviceCloses()
+        public void ReadReportsWhenDeviceClosesOrResets()
         {
             client.ConnectToServer("127.0.0.1", port);
             using (TcpClient peer = device.AcceptTcpClient())
@@ -109,8 +110,16 @@ namespace Service.NetWork.Tests
                 peer.GetStream().Write(new byte[] { 8, 9 });
                 peer.Close();
                 byte[] reply = new byte[4];
-                client.ReadCmdFromServer(ref reply, 4);
+                Assert.Equal(2, client.ReadCmdFromServer(ref reply, 4));
                 Assert.Equal(new byte[] { 8, 9, 0, 0 }, reply);
+            }
+
+            client.ConnectToServer("127.0.0.1", port);
+            using (TcpClient peer = device.AcceptTcpClient())
+            {
+                peer.Client.Close(0);
+                byte[] reply = new byte[4];
+                Assert.Throws<IOException>(() => client.ReadCmdFromServer(ref reply, 4));
             }
         }
     }
