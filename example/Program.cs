@@ -4,7 +4,7 @@ using System.Text;
 namespace Service.NetWork.Example
 {
     /// <summary>
-    /// 示例：连接下位机（参数：IP地址 端口号 文本），发送文本并打印同样长度的应答
+    /// 示例：连接下位机（参数：IP地址 端口号 文本），发送文本并打印收到的应答（至多同样长度）
     /// </summary>
     class Program
     {
