@@ -10,13 +10,13 @@ namespace Service.NetWork
 
         private Socket s;
         private static NetWorkOperation instance = null;
-        private static object SycnRoot = new Object();
+        private static object SyncRoot = new Object();
 
         public static NetWorkOperation Instance
         {
             get
             {
-                lock (SycnRoot)
+                lock (SyncRoot)
                 {
                     if (instance == null)
                         return instance = new NetWorkOperation();
