@@ -8,7 +8,7 @@ namespace Service.NetWork
     {
         private NetworkStream networkStream;
 
-        private Socket s;
+        private Socket socket;
         private static NetWorkOperation instance = null;
         private static object SyncRoot = new Object();
 
@@ -51,8 +51,8 @@ namespace Service.NetWork
                 CloseClient();
 
                 MyClient = new TcpClient(ipAddress, portNum);
-                s = MyClient.Client; //获取套接字，方便后面进行查询
-                s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
+                socket = MyClient.Client; //获取套接字，方便后面进行查询
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
                 networkStream = MyClient.GetStream(); //创建用于发送数据的NetworkStream
 
                 isConnected = true;
@@ -80,7 +80,7 @@ namespace Service.NetWork
             }
             // Poll with -1 blocks with no timeout until the socket is writable. The MyClient null
             // test repeats the check above.
-            if (MyClient != null && s.Poll(-1, SelectMode.SelectWrite))
+            if (MyClient != null && socket.Poll(-1, SelectMode.SelectWrite))
             {
                 try
                 {
@@ -109,7 +109,7 @@ namespace Service.NetWork
             // The count read is returned: fewer than size when the device closed the link, 0 with
             // no link. Read errors are thrown. The buffer must hold at least size bytes.
             int position = 0;
-            if (MyClient != null && s.Poll(-1, SelectMode.SelectRead))
+            if (MyClient != null && socket.Poll(-1, SelectMode.SelectRead))
             {
                 try
                 {
