@@ -111,23 +111,16 @@ namespace Service.NetWork
             int position = 0;
             if (MyClient != null && socket.Poll(-1, SelectMode.SelectRead))
             {
-                try
+                while (position < size)
                 {
-                    while (position < size)
-                    {
-                        // Read may return fewer bytes than asked for, so the loop keeps reading
-                        // until size bytes have arrived. A return of zero means the peer closed
-                        // the link, and the loop stops with the buffer only partly filled.
-                        int read = networkStream.Read(buffer, position, size - position);
-                        if (read <= 0)
-                            break;
-                        position += read;
-                       networkStream.Flush();
-                    }
-                }
-                catch (Exception)
-                {
-                    throw;
+                    // Read may return fewer bytes than asked for, so the loop keeps reading
+                    // until size bytes have arrived. A return of zero means the peer closed
+                    // the link, and the loop stops with the buffer only partly filled.
+                    int read = networkStream.Read(buffer, position, size - position);
+                    if (read <= 0)
+                        break;
+                    position += read;
+                   networkStream.Flush();
                 }
             }
             return position;
